@@ -1,0 +1,7 @@
+namespace DrataZa.Core.Models;
+
+public enum SignatureFormat
+{
+    PAdES = 0,
+    CAdES = 1
+}
