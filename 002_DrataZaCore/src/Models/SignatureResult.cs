@@ -3,9 +3,9 @@ namespace DrataZa.Core.Models;
 public sealed record SignatureResult(
     string RequestId,
     bool Success,
-    string? SignedFilePath,
-    string? SignedSha256,
-    string? CertificateSubject,
-    string? CertificateSerialNumber,
-    string? ErrorCode,
-    string? ErrorMessage);
+    string? SignedFilePath = null,
+    string? SignedSha256 = null,
+    string? CertificateSubject = null,
+    string? CertificateSerialNumber = null,
+    string? ErrorCode = null,
+    string? ErrorMessage = null);

@@ -26,7 +26,7 @@ internal sealed class ExternalPadesSigner
                 request.RequestId,
                 false,
                 ErrorCode: "pades_command_missing",
-                Message: "Motore PAdES CIE non configurato. Impostare DRATAZA_PADES_COMMAND con il percorso del wrapper cie_sign_sdk.");
+                ErrorMessage: "Motore PAdES CIE non configurato. Impostare DRATAZA_PADES_COMMAND con il percorso del wrapper cie_sign_sdk.");
         }
 
         var startInfo = new ProcessStartInfo
@@ -73,6 +73,6 @@ internal sealed class ExternalPadesSigner
 
     private static SignatureResult Failed(SignatureRequest request, string code, string message)
     {
-        return new SignatureResult(request.RequestId, false, ErrorCode: code, Message: message);
+        return new SignatureResult(request.RequestId, false, ErrorCode: code, ErrorMessage: message);
     }
 }

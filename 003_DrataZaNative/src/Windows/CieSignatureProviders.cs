@@ -155,7 +155,7 @@ namespace DrataZa.Native.Windows
             CancellationToken cancellationToken)
         {
             Directory.CreateDirectory(outputDirectory);
-            var outputFilePath = request.Format == SignatureFormat.CadesP7m
+            var outputFilePath = request.Format == SignatureFormat.CAdES
                 ? Path.Combine(outputDirectory, Path.GetFileName(inputFilePath) + ".p7m")
                 : Path.Combine(outputDirectory, Path.GetFileNameWithoutExtension(inputFilePath) + "-firmato.pdf");
 
@@ -219,7 +219,7 @@ namespace DrataZa.Native.Windows
 
                             // CAdES .p7m keeps CIEPKI's native format. Additional PDF signature uses PAdES
                             // and must not be routed through CIEPKI's PDF-around-CAdES export.
-                            var result = request.Format == SignatureFormat.CadesP7m
+                            var result = request.Format == SignatureFormat.CAdES
                                 ? WindowsCiePkiSigner.SignCades(inputFilePath, outputFilePath, signPin, signPan)
                                 : request.AllowAdditionalPdfSignature
                                     ? SignAdditionalPdfWithSdkWrapper(request, inputFilePath, outputFilePath, signPin, signPan)
@@ -243,7 +243,7 @@ namespace DrataZa.Native.Windows
                             return Task.FromResult(new SignatureResult(
                                 RequestId: request.RequestId,
                                 Success: true,
-                                OutputFilePath: outputFilePath));
+                                SignedFilePath: outputFilePath));
                         }
                         catch (DllNotFoundException)
                         {
@@ -419,13 +419,13 @@ namespace DrataZa.Native.Windows
                 var states = readers.Select(reader => new WinSCard.ScardReaderState
                 {
                     szReader = reader,
-                    dwCurrentState = WinSCard.SCardStateUnaware,
+                    dwCurrentState = WinSCard.StateUnaware,
                     rgbAtr = new byte[36]
                 }).ToArray();
 
                 var statusResult = WinSCard.SCardGetStatusChange(context, 0, states, (uint)states.Length);
                 var cardPresent = statusResult == 0 && states.Any(state =>
-                    (state.dwEventState & WinSCard.SCardStatePresent) == WinSCard.SCardStatePresent);
+                    (state.dwEventState & WinSCard.StatePresent) == WinSCard.StatePresent);
 
                 var detail = $"Lettori rilevati: {string.Join(", ", readers)}.";
                 return new SmartCardStatus(true, cardPresent, detail);
@@ -532,13 +532,13 @@ namespace DrataZa.Native.Mac
                 var states = readers.Select(reader => new MacPcsc.ScardReaderState
                 {
                     szReader = reader,
-                    dwCurrentState = MacPcsc.SCardStateUnaware,
+                    dwCurrentState = MacPcsc.StateUnaware,
                     rgbAtr = new byte[36]
                 }).ToArray();
 
                 var statusResult = MacPcsc.SCardGetStatusChange(context, 0, states, (uint)states.Length);
                 var cardPresent = statusResult == 0 && states.Any(state =>
-                    (state.dwEventState & MacPcsc.SCardStatePresent) == MacPcsc.SCardStatePresent);
+                    (state.dwEventState & MacPcsc.StatePresent) == MacPcsc.StatePresent);
 
                 var detail = $"Lettori rilevati: {string.Join(", ", readers)}.";
                 return new SmartCardStatus(true, cardPresent, detail);

@@ -1,0 +1,9 @@
+namespace DrataZa.Desktop.Views;
+
+public sealed partial class MainWindow
+{
+    public MainWindow()
+    {
+        BuildLayout();
+    }
+}
