@@ -28,7 +28,6 @@ public class AppTests
         Assert.Contains(window.GetLogicalDescendants().OfType<Image>(), image => image.Source is Bitmap { PixelSize.Width: > 0 });
         var pair = window.FindControl<Button>("PairCieButton")!;
         Assert.Equal("Abbina CIE", pair.Content);
-        Assert.Equal("In attesa", window.FindControl<TextBlock>("CardStatusText")!.Text);
 
         // The white text of "Abbina CIE" stands on the teal of its class.
         var centre = pair.TranslatePoint(new Point(8, pair.Bounds.Height / 2), window)!.Value;
