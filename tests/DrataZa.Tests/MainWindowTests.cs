@@ -1,4 +1,7 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -25,6 +28,42 @@ public class MainWindowTests
         Click(window, "TechnicalDetailsButton");
         Assert.True(Get<Grid>(window, "PreviewAndDetailsPanel").IsVisible && Get<Border>(window, "LocalApiPanel").IsVisible);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ADocumentIsPreviewedPlacedAndSigned()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var window = new MainWindow { Height = 1200 };
+        window.Show();
+        Assert.NotNull(Get<Image>(window, "SignatureImagePreview").Source);
+
+        await window.LoadDocumentAsync(TestPdf.Write(folder, 2));
+        Assert.Equal("1 / 2", Get<TextBlock>(window, "PreviewPageText").Text);
+        Click(window, "PreviewNextButton");
+        Assert.Equal("2 / 2", Get<TextBlock>(window, "PreviewPageText").Text);
+
+        window.UpdateLayout();
+        var canvas = Get<Canvas>(window, "PreviewCanvas");
+        var centre = new Point(canvas.Bounds.Width / 2, canvas.Bounds.Height / 2);
+        window.MouseDown(canvas.TranslatePoint(centre, window)!.Value, MouseButton.Left);
+        window.MouseUp(canvas.TranslatePoint(centre, window)!.Value, MouseButton.Left);
+        Assert.True(Get<CheckBox>(window, "VisibleSignatureCheckBox").IsChecked);
+        var marker = Get<Border>(window, "SignatureMarker");
+        Assert.True(marker.IsVisible);
+        Assert.Equal(centre, new Point(Canvas.GetLeft(marker), Canvas.GetTop(marker)));
+        Assert.Equal(["2", "0.5", "0.5"], new[] { "SignPageTextBox", "SignXTextBox", "SignYTextBox" }.Select(name => Get<TextBox>(window, name).Text));
+
+        Click(window, "SignPdfButton");
+        WaitUntil(() => Get<TextBlock>(window, "SignResultText").Text == "BelveRixSign supporta Windows e macOS.");
+
+        var text = Path.Combine(folder, "nota.txt");
+        File.WriteAllText(text, "non un PDF");
+        await window.LoadDocumentAsync(text);
+        Assert.StartsWith("Impossibile aprire il PDF per l'anteprima.", Get<TextBlock>(window, "SignResultText").Text);
+        Assert.True(Get<Button>(window, "SignPdfButton").IsEnabled);
+        window.Close();
+        Directory.Delete(folder, true);
     }
 
     internal static T Get<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;

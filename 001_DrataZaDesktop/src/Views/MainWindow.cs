@@ -17,6 +17,7 @@ public sealed partial class MainWindow
         Get<TextBlock>("VersionText").Text = $"v{ThisAssembly.Version}";
         Get<TextBlock>("ProviderText").Text = $"Provider: {_provider.ProviderName}";
         Get<Border>("LocalApiPanel").IsVisible = false;
+        InitializeSigning();
 
         Get<Button>("RefreshButton").Click += async (_, _) => await RefreshStatusAsync();
         Get<Button>("TechnicalDetailsButton").Click += (_, _) => ToggleDetails();
