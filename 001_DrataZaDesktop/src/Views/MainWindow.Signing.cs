@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Security.Cryptography;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media.Imaging;
@@ -39,6 +38,7 @@ public sealed partial class MainWindow
         });
         if (files.Count > 0 && files[0].TryGetLocalPath() is { } path)
         {
+            _portalRequest = null;
             await LoadDocumentAsync(path);
         }
     }
@@ -142,31 +142,30 @@ public sealed partial class MainWindow
     {
         var path = _documentPath!;
         Get<Button>("SignPdfButton").IsEnabled = false;
+        SignatureResult result;
         try
         {
             var request = await FormRequestAsync(path);
-            var result = await _provider.SignAsync(request, path, Path.GetDirectoryName(path)!, CancellationToken.None);
-            ShowMessage(result.Success ? $"Documento firmato: {result.SignedFilePath}" : result.ErrorMessage ?? "Firma non riuscita.");
+            result = await _provider.SignAsync(request, path, Path.GetDirectoryName(path)!, CancellationToken.None);
         }
         catch (Exception ex)
         {
-            ShowMessage(ex.Message);
+            result = new SignatureResult(_portalRequest?.RequestId ?? "", false, ErrorCode: "sign_exception", ErrorMessage: ex.Message);
         }
-        finally
-        {
-            Get<Button>("SignPdfButton").IsEnabled = true;
-        }
+
+        Get<Button>("SignPdfButton").IsEnabled = true;
+        await ShowOutcomeAsync(result);
     }
 
+    // The request of the portal, or of a file chosen here, with what the form holds.
     private async Task<SignatureRequest> FormRequestAsync(string path)
     {
-        await using var file = File.OpenRead(path);
-        var request = new SignatureRequest(
+        var request = _portalRequest ?? new SignatureRequest(
             Guid.NewGuid().ToString("N"),
             Token: "",
             DocumentUrl: new Uri(path),
             CallbackUrl: new Uri("about:blank"),
-            OriginalSha256: Convert.ToHexStringLower(await SHA256.HashDataAsync(file)),
+            OriginalSha256: await LocalApiService.Sha256Async(path),
             Format: SignatureFormat.PAdES,
             Title: Path.GetFileName(path),
             SignerFiscalCode: "",

@@ -18,6 +18,7 @@ public sealed partial class MainWindow
         Get<TextBlock>("ProviderText").Text = $"Provider: {_provider.ProviderName}";
         Get<Border>("LocalApiPanel").IsVisible = false;
         InitializeSigning();
+        InitializeLocalApi();
 
         Get<Button>("RefreshButton").Click += async (_, _) => await RefreshStatusAsync();
         Get<Button>("TechnicalDetailsButton").Click += (_, _) => ToggleDetails();
