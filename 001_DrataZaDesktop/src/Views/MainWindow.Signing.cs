@@ -109,12 +109,17 @@ public sealed partial class MainWindow
 
     private void PlaceSignature(Point point)
     {
-        if (Get<Image>("PdfPreviewImage").Source is null || !PageRect().Contains(point))
+        if (Get<Image>("PdfPreviewImage").Source is null)
         {
             return;
         }
 
         var page = PageRect();
+        if (!page.Contains(point))
+        {
+            return;
+        }
+
         var marker = Get<Border>("SignatureMarker");
         Get<CheckBox>("VisibleSignatureCheckBox").IsChecked = true;
         Get<TextBox>("SignPageTextBox").Text = (_pageIndex + 1).ToString(CultureInfo.InvariantCulture);

@@ -67,6 +67,7 @@ public sealed partial class MainWindow
         UpdatePreviewAndDetailsPanel();
     }
 
+    // The panel holds the preview (its first child), shown with a document, and the details.
     private void UpdatePreviewAndDetailsPanel()
     {
         var panel = Get<Grid>("PreviewAndDetailsPanel");
