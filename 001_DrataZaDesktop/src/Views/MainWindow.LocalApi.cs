@@ -7,12 +7,11 @@ namespace DrataZa.Desktop.Views;
 
 public sealed partial class MainWindow
 {
-    private LocalApiService _localApi = null!;
+    private readonly LocalApiService _localApi;
     private SignatureRequest? _portalRequest;
 
     private void InitializeLocalApi()
     {
-        _localApi = new LocalApiService(_provider, AcceptPortalRequest);
         Opened += (_, _) => Get<TextBlock>("ApiText").Text = StartLocalApi();
         Closed += (_, _) => _localApi.Dispose();
     }
@@ -75,7 +74,7 @@ public sealed partial class MainWindow
         Get<CheckBox>("AdditionalPdfSignatureCheckBox").IsChecked = request.AllowAdditionalPdfSignature;
         _signatureImagePath = request.SignatureImagePath ?? _signatureImagePath;
         FitPage();
-        ShowMessage($"Richiesta di firma da BelveRix: inserisci il PIN e premi \"Firma e salva\".");
+        ShowMessage("Richiesta di firma da BelveRix: inserisci il PIN e premi \"Firma e salva\".");
     }
 
     // Shows a signature's outcome; the outcome of a portal request also goes to its callback.

@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using DrataZa.Core.Models;
 using DrataZa.Core.Services;
+using DrataZa.Desktop.Services;
 using DrataZa.Native;
 
 namespace DrataZa.Desktop.Views;
@@ -13,6 +14,7 @@ public sealed partial class MainWindow
 
     public MainWindow()
     {
+        _localApi = new LocalApiService(_provider, AcceptPortalRequest);
         BuildLayout();
         Get<TextBlock>("VersionText").Text = $"v{ThisAssembly.Version}";
         Get<TextBlock>("ProviderText").Text = $"Provider: {_provider.ProviderName}";
