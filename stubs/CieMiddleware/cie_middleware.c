@@ -7,7 +7,10 @@
  * last 4 digits of the PIN sign. A signature writes the output file from the input file with a plain marker:
  * no certificate is used. Answers: 0 done, 160 wrong PIN (attempts left), 164 PIN locked, 224 no card,
  * 225 card not paired, 241 another PAN, 1 nothing to unpair, 5 unknown format.
+ * It also stands in for the PC/SC service (winscard.dll) with the NFC reader: the four functions that WinSCard
+ * declares, with UTF-16 reader names; one reader, on which the card is present while DRATAZA_CIE_CARD_PAN is set.
  */
+#include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -139,4 +142,52 @@ int DisabilitaCIE(const char *pan)
     char path[4096];
     cache_path(path, sizeof path, pan);
     return remove(path) == 0 ? 0 : 1;
+}
+
+/* The reader list: one name, then the empty name that ends it. */
+static const char reader_name[] = "DrataZa CIE NFC Reader (stand-in)";
+
+typedef struct {
+    const uint16_t *reader;
+    void *user_data;
+    uint32_t current_state;
+    uint32_t event_state;
+    uint32_t atr_length;
+    unsigned char atr[36];
+} reader_state;
+
+int SCardEstablishContext(uint32_t scope, void *reserved1, void *reserved2, intptr_t *context)
+{
+    (void)scope, (void)reserved1, (void)reserved2;
+    *context = 1;
+    return 0;
+}
+
+int SCardReleaseContext(intptr_t context)
+{
+    (void)context;
+    return 0;
+}
+
+int SCardListReaders(intptr_t context, const uint16_t *groups, uint16_t *readers, int *length)
+{
+    (void)context, (void)groups;
+    int needed = (int)sizeof reader_name + 1;
+    if (readers) {
+        if (*length < needed)
+            return 8; /* insufficient buffer */
+        for (int i = 0; i < needed - 1; i++)
+            readers[i] = (unsigned char)reader_name[i];
+        readers[needed - 1] = 0;
+    }
+    *length = needed;
+    return 0;
+}
+
+int SCardGetStatusChange(intptr_t context, uint32_t timeout, reader_state *states, uint32_t count)
+{
+    (void)context, (void)timeout;
+    for (uint32_t i = 0; i < count; i++)
+        states[i].event_state = card_pan() ? 0x20 /* present */ : 0x10 /* empty */;
+    return 0;
 }

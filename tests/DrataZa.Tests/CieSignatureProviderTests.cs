@@ -24,6 +24,16 @@ public class WindowsCieSignatureProviderTests : IDisposable
     public void Dispose() => Directory.Delete(_folder, true);
 
     [Fact]
+    public async Task StatusFindsCiePkiTheReaderAndTheCard()
+    {
+        var status = await _provider.GetReaderStatusAsync(default);
+
+        Assert.True(status.CiePkiAvailable && status.ReaderAvailable && status.CardPresent, status.AdapterDetail);
+        Assert.Contains("CIEPKI.dll disponibile:", status.AdapterDetail);
+        Assert.EndsWith("Lettori rilevati: DrataZa CIE NFC Reader (stand-in).", status.AdapterDetail);
+    }
+
+    [Fact]
     public async Task PairingChecksPanAndPinAndUnpairingRemovesIt()
     {
         Assert.Equal("cie_pan_missing", (await _provider.PairAsync(" ", Pin, default)).ErrorCode);
