@@ -66,6 +66,37 @@ public class MainWindowTests
         Directory.Delete(folder, true);
     }
 
+    [AvaloniaFact]
+    public async Task ThePlacementOptionsShowWithADocumentAndMoveTheMarker()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var window = new MainWindow { Height = 1200 };
+        window.Show();
+        await window.LoadDocumentAsync(TestPdf.Write(folder, 1));
+        window.UpdateLayout();
+        var options = Get<Grid>(window, "VisibleSignatureOptionsPanel");
+        Assert.True(options.IsVisible);
+
+        var marker = Get<Border>(window, "SignatureMarker");
+        Get<CheckBox>(window, "VisibleSignatureCheckBox").IsChecked = true;
+        Assert.True(marker.IsVisible);
+        var left = Canvas.GetLeft(marker);
+        Get<TextBox>(window, "SignXTextBox").Text = "0.6";
+        WaitUntil(() => Canvas.GetLeft(marker) > left);
+        Get<TextBox>(window, "SignXTextBox").Text = "0.6x";
+        Get<TextBox>(window, "SignWidthTextBox").Text = "-0.1";
+        Dispatcher.UIThread.RunJobs();
+        Get<CheckBox>(window, "VisibleSignatureCheckBox").IsChecked = false;
+        Assert.False(marker.IsVisible);
+
+        Click(window, "SignPdfButton");
+        WaitUntil(() => Get<Border>(window, "SignResultPanel").IsVisible);
+        window.UpdateLayout();
+        Assert.True(Get<Border>(window, "SignResultPanel").Bounds.Top >= options.Bounds.Bottom);
+        window.Close();
+        Directory.Delete(folder, true);
+    }
+
     internal static T Get<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
 
     internal static void Click(Window window, string name) => Get<Button>(window, name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));

@@ -27,6 +27,11 @@ public sealed partial class MainWindow
         Get<Canvas>("PreviewCanvas").SizeChanged += (_, _) => FitPage();
         Get<Canvas>("PreviewCanvas").PointerPressed += (_, e) => PlaceSignature(e.GetPosition(Get<Canvas>("PreviewCanvas")));
         Get<Button>("SignPdfButton").Click += async (_, _) => await SignDocumentAsync();
+        Get<CheckBox>("VisibleSignatureCheckBox").IsCheckedChanged += (_, _) => FitPage();
+        foreach (var field in new[] { "SignPageTextBox", "SignXTextBox", "SignYTextBox", "SignWidthTextBox", "SignHeightTextBox" })
+        {
+            Get<TextBox>(field).TextChanged += (_, _) => FitPage();
+        }
     }
 
     private async Task SelectFileAsync()
@@ -51,6 +56,7 @@ public sealed partial class MainWindow
         Get<TextBlock>("SelectedPdfText").Text = title ?? path;
         Get<CheckBox>("VisibleSignatureCheckBox").IsChecked = false;
         Get<Button>("SignPdfButton").IsVisible = Get<Button>("SignPdfButton").IsEnabled = true;
+        Get<Grid>("VisibleSignatureOptionsPanel").IsVisible = true;
         Get<Border>("SignResultPanel").IsVisible = false;
         Get<Image>("PdfPreviewImage").Source = null;
         Get<Border>("PreviewLoadingPanel").IsVisible = true;
@@ -87,6 +93,7 @@ public sealed partial class MainWindow
     }
 
     // The image fills the canvas; the marker stands where the placement fields put it, on the page they name.
+    // A field that is not a number (yet), or a size the marker cannot take, leaves the marker as it is.
     private void FitPage()
     {
         var canvas = Get<Canvas>("PreviewCanvas");
@@ -94,16 +101,22 @@ public sealed partial class MainWindow
         (image.Width, image.Height) = (canvas.Bounds.Width, canvas.Bounds.Height);
 
         var marker = Get<Border>("SignatureMarker");
-        marker.IsVisible = image.Source is not null
-            && Get<CheckBox>("VisibleSignatureCheckBox").IsChecked == true
-            && Field("SignPageTextBox") == _pageIndex + 1;
-        if (marker.IsVisible)
+        try
         {
-            var page = PageRect();
-            Canvas.SetLeft(marker, page.X + Field("SignXTextBox") * page.Width);
-            Canvas.SetTop(marker, page.Y + Field("SignYTextBox") * page.Height);
-            marker.Width = Field("SignWidthTextBox") * page.Width;
-            marker.Height = Field("SignHeightTextBox") * page.Height;
+            marker.IsVisible = image.Source is not null
+                && Get<CheckBox>("VisibleSignatureCheckBox").IsChecked == true
+                && Field("SignPageTextBox") == _pageIndex + 1;
+            if (marker.IsVisible)
+            {
+                var page = PageRect();
+                Canvas.SetLeft(marker, page.X + Field("SignXTextBox") * page.Width);
+                Canvas.SetTop(marker, page.Y + Field("SignYTextBox") * page.Height);
+                marker.Width = Field("SignWidthTextBox") * page.Width;
+                marker.Height = Field("SignHeightTextBox") * page.Height;
+            }
+        }
+        catch (Exception ex) when (ex is FormatException or ArgumentException)
+        {
         }
     }
 
@@ -121,12 +134,12 @@ public sealed partial class MainWindow
         }
 
         var marker = Get<Border>("SignatureMarker");
-        Get<CheckBox>("VisibleSignatureCheckBox").IsChecked = true;
         Get<TextBox>("SignPageTextBox").Text = (_pageIndex + 1).ToString(CultureInfo.InvariantCulture);
         Get<TextBox>("SignXTextBox").Text = Fraction((point.X - page.X) / page.Width);
         Get<TextBox>("SignYTextBox").Text = Fraction((point.Y - page.Y) / page.Height);
         Get<TextBox>("SignWidthTextBox").Text = Fraction(marker.Width / page.Width);
         Get<TextBox>("SignHeightTextBox").Text = Fraction(marker.Height / page.Height);
+        Get<CheckBox>("VisibleSignatureCheckBox").IsChecked = true;
         FitPage();
     }
 

@@ -309,7 +309,7 @@ public sealed partial class MainWindow : Window
             Padding = new Thickness(10),
             Child = new Grid
             {
-                RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto"),
+                RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto,Auto"),
                 RowSpacing = 5,
                 Children =
                 {
@@ -461,7 +461,7 @@ public sealed partial class MainWindow : Window
                     }, "VisibleSignatureOptionsPanel"),
                     Named(new Border
                     {
-                        [Grid.RowProperty] = 3,
+                        [Grid.RowProperty] = 4,
                         Background = new ImmutableSolidColorBrush(0x00FFFFFF),
                         BorderThickness = new Thickness(0),
                         Padding = new Thickness(0),
