@@ -139,6 +139,7 @@ public sealed partial class MainWindow
         Get<TextBox>("SignYTextBox").Text = Fraction((point.Y - page.Y) / page.Height);
         Get<TextBox>("SignWidthTextBox").Text = Fraction(marker.Width / page.Width);
         Get<TextBox>("SignHeightTextBox").Text = Fraction(marker.Height / page.Height);
+        // Ticked last: ticking fits the marker at once, and the size above must be read from it first.
         Get<CheckBox>("VisibleSignatureCheckBox").IsChecked = true;
         FitPage();
     }
