@@ -46,6 +46,14 @@ public class WindowsCieSignatureProviderTests : IDisposable
         Assert.True(paired.Success, paired.ErrorMessage);
         Assert.Equal(Pan, paired.CardPan);
 
+        // With a second card paired on this computer, each card's PAN unpairs that card alone.
+        var otherCard = Path.Combine(Environment.ExpandEnvironmentVariables(@"%PROGRAMDATA%\CIEPKI"), "CA11111BB.cache");
+        File.WriteAllText(otherCard, "");
+        Assert.Equal(Pan, (await _provider.UnpairAsync(Pan, default)).CardPan);
+        Assert.True(File.Exists(otherCard));
+        Assert.True((await _provider.PairAsync(Pan, Pin, default)).Success);
+        Assert.Equal("CA11111BB", (await _provider.UnpairAsync("ca11111bb", default)).CardPan);
+
         var removed = await _provider.UnpairAsync("", default);
         Assert.True(removed.Success, removed.ErrorMessage);
         Assert.Equal(Pan, removed.CardPan);
@@ -126,6 +134,13 @@ public class MacCieSignatureProviderTests
             File.WriteAllText(script, "#!/bin/sh\necho 'CIE non letta' >&2\nexit 3\n");
             var failed = await new MacCieSignatureProvider().SignAsync(request, input, folder, default);
             Assert.Equal(("pades_command_failed", "CIE non letta"), (failed.ErrorCode, failed.ErrorMessage));
+
+            File.Delete(Path.Combine(folder, "atto-firmato.pdf"));
+            File.WriteAllText(script, "#!/bin/sh\nsleep 1\ncp \"$2\" \"$4\"\n");
+            using var cancel = new CancellationTokenSource(200);
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new MacCieSignatureProvider().SignAsync(request, input, folder, cancel.Token));
+            Thread.Sleep(1500);
+            Assert.False(File.Exists(Path.Combine(folder, "atto-firmato.pdf")));
         }
         finally
         {

@@ -43,7 +43,7 @@ public class LocalApiTests
         var (window, client, portal, request) = Open();
         Assert.StartsWith("In ascolto su http://127.0.0.1:", Get<TextBlock>(window, "ApiText").Text);
         var status = await client.GetAsync("status");
-        Assert.Equal("*", status.Headers.GetValues("Access-Control-Allow-Origin").Single());
+        Assert.Equal(portal.BaseUrl.TrimEnd('/'), status.Headers.GetValues("Access-Control-Allow-Origin").Single());
         Assert.Contains("\"provider\":\"Unsupported\"", await status.Content.ReadAsStringAsync());
         var preflight = await client.SendAsync(new HttpRequestMessage(HttpMethod.Options, "sign"));
         Assert.Equal(HttpStatusCode.NoContent, preflight.StatusCode);
@@ -51,6 +51,8 @@ public class LocalApiTests
         var expired = await client.PostAsJsonAsync("sign", request with { ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(-1) });
         Assert.Equal(HttpStatusCode.BadRequest, expired.StatusCode);
         Assert.Contains("\"errorCode\":\"request_expired\"", await expired.Content.ReadAsStringAsync());
+        var foreign = new HttpRequestMessage(HttpMethod.Post, "sign") { Content = JsonContent.Create(request), Headers = { { "Origin", "http://altro.example" } } };
+        Assert.Contains("\"errorCode\":\"origin_not_allowed\"", await (await client.SendAsync(foreign)).Content.ReadAsStringAsync());
         var notARequest = await client.PostAsync("sign", new StringContent("{\"requestId\":\"x\"}"));
         Assert.Contains("\"errorCode\":\"invalid_request\"", await notARequest.Content.ReadAsStringAsync());
 
@@ -68,15 +70,19 @@ public class LocalApiTests
         var portal = new FakePortal(pdf, "segreto");
         var port = FakePortal.FreePort();
         Environment.SetEnvironmentVariable("DRATAZA_LOCAL_API_PORT", port.ToString());
+        Environment.SetEnvironmentVariable("DRATAZA_PORTAL_ORIGIN", portal.BaseUrl.TrimEnd('/'));
         var window = new MainWindow();
         window.Show();
         Environment.SetEnvironmentVariable("DRATAZA_LOCAL_API_PORT", null);
+        Environment.SetEnvironmentVariable("DRATAZA_PORTAL_ORIGIN", null);
 
         var request = new SignatureRequest("richiesta-7", "segreto", new Uri(portal.BaseUrl + "documenti/contratto.pdf"),
             new Uri(portal.BaseUrl + "esito"), Convert.ToHexString(SHA256.HashData(pdf)), SignatureFormat.PAdES, "Contratto di servizio",
             "RSSMRA80A01H501U", DateTimeOffset.UtcNow.AddHours(1), CardPan: "CA00000AA", VisibleSignature: true, SignaturePage: 1,
             SignatureX: 0.25f, SignatureY: 0.5f, SignatureWidth: 0.3f, SignatureHeight: 0.1f);
-        return (window, new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") }, portal, request);
+        var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };
+        client.DefaultRequestHeaders.Add("Origin", portal.BaseUrl.TrimEnd('/'));
+        return (window, client, portal, request);
     }
 
     private void Close(MainWindow window, HttpClient client, FakePortal portal)

@@ -10,6 +10,7 @@ namespace DrataZa.Desktop.Services;
 
 // The local service through which the BelveRix portal hands the program its signature requests:
 // GET /status, POST /sign (a SignatureRequest as JSON), on 127.0.0.1 at DRATAZA_LOCAL_API_PORT.
+// Browser pages may call it only from the portal's origin, DRATAZA_PORTAL_ORIGIN.
 internal sealed class LocalApiService(ICieSignatureProvider provider, Func<SignatureRequest, bool> accept) : IDisposable
 {
     private const int DefaultPort = 47321;
@@ -20,6 +21,7 @@ internal sealed class LocalApiService(ICieSignatureProvider provider, Func<Signa
     };
     private static readonly HttpClient Http = new();
     private readonly HttpListener _listener = new();
+    private readonly string? _portalOrigin = Environment.GetEnvironmentVariable("DRATAZA_PORTAL_ORIGIN");
 
     public string Address { get; } =
         $"http://127.0.0.1:{(int.TryParse(Environment.GetEnvironmentVariable("DRATAZA_LOCAL_API_PORT"), out var port) ? port : DefaultPort)}/";
@@ -90,7 +92,11 @@ internal sealed class LocalApiService(ICieSignatureProvider provider, Func<Signa
     private async Task HandleAsync(HttpListenerContext context)
     {
         var (request, response) = (context.Request, context.Response);
-        response.AddHeader("Access-Control-Allow-Origin", "*");
+        if (_portalOrigin is not null)
+        {
+            response.AddHeader("Access-Control-Allow-Origin", _portalOrigin);
+        }
+
         response.AddHeader("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
         response.AddHeader("Access-Control-Allow-Headers", "Content-Type, Authorization");
 
@@ -99,6 +105,8 @@ internal sealed class LocalApiService(ICieSignatureProvider provider, Func<Signa
         {
             answer = (request.HttpMethod, request.Url!.AbsolutePath) switch
             {
+                _ when request.Headers["Origin"] is { } origin && origin != _portalOrigin =>
+                    (403, new Failure("origin_not_allowed", $"La pagina {origin} non è autorizzata a usare il servizio locale.")),
                 ("OPTIONS", _) => (204, null),
                 ("GET", "/status") => (200, new
                 {

@@ -49,6 +49,7 @@ internal sealed class ExternalPadesSigner
             return Failed(request, "pades_command_start_failed", "Impossibile avviare il motore PAdES.");
         }
 
+        using var kill = cancellationToken.Register(() => process.Kill(entireProcessTree: true));
         var stdoutTask = process.StandardOutput.ReadToEndAsync(cancellationToken);
         var stderrTask = process.StandardError.ReadToEndAsync(cancellationToken);
         var stdout = await stdoutTask;

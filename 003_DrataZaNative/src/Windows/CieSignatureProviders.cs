@@ -101,7 +101,8 @@ namespace DrataZa.Native.Windows
             try
             {
                 var lastResult = -1;
-                foreach (var cachedPan in WindowsCiePkiSigner.GetCachedPans())
+                foreach (var cachedPan in WindowsCiePkiSigner.GetCachedPans()
+                    .Where(pan => normalizedCardPan.Length == 0 || string.Equals(NormalizePan(pan), normalizedCardPan, StringComparison.OrdinalIgnoreCase)))
                 {
                     lastResult = WindowsCiePkiSigner.DisableCie(cachedPan);
                     if (lastResult == 0)
