@@ -70,7 +70,8 @@ public class LocalApiTests
         var portal = new FakePortal(pdf, "segreto");
         var port = FakePortal.FreePort();
         Environment.SetEnvironmentVariable("DRATAZA_LOCAL_API_PORT", port.ToString());
-        Environment.SetEnvironmentVariable("DRATAZA_PORTAL_ORIGIN", portal.BaseUrl.TrimEnd('/'));
+        var origin = portal.BaseUrl.TrimEnd('/');
+        Environment.SetEnvironmentVariable("DRATAZA_PORTAL_ORIGIN", origin);
         var window = new MainWindow();
         window.Show();
         Environment.SetEnvironmentVariable("DRATAZA_LOCAL_API_PORT", null);
@@ -81,7 +82,7 @@ public class LocalApiTests
             "RSSMRA80A01H501U", DateTimeOffset.UtcNow.AddHours(1), CardPan: "CA00000AA", VisibleSignature: true, SignaturePage: 1,
             SignatureX: 0.25f, SignatureY: 0.5f, SignatureWidth: 0.3f, SignatureHeight: 0.1f);
         var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };
-        client.DefaultRequestHeaders.Add("Origin", portal.BaseUrl.TrimEnd('/'));
+        client.DefaultRequestHeaders.Add("Origin", origin);
         return (window, client, portal, request);
     }
 
