@@ -29,13 +29,13 @@ public sealed partial class MainWindow : Window
         Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://CytaBex/Assets/belverix-sign.ico")));
         Title = "CytaBex";
 
-        Resources.AddDeferred("InkBrush", serviceProvider => XamlClosure_2.Build_1(serviceProvider!));
-        Resources.AddDeferred("MutedBrush", serviceProvider => XamlClosure_2.Build_2(serviceProvider!));
-        Resources.AddDeferred("LineBrush", serviceProvider => XamlClosure_2.Build_3(serviceProvider!));
-        Resources.AddDeferred("PanelBrush", serviceProvider => XamlClosure_2.Build_4(serviceProvider!));
-        Resources.AddDeferred("GoodBrush", serviceProvider => XamlClosure_2.Build_5(serviceProvider!));
-        Resources.AddDeferred("WarnBrush", serviceProvider => XamlClosure_2.Build_6(serviceProvider!));
-        Resources.AddDeferred("BadBrush", serviceProvider => XamlClosure_2.Build_7(serviceProvider!));
+        Resources.AddDeferred("InkBrush", serviceProvider => MainWindowBrushes.BuildInkBrush(serviceProvider!));
+        Resources.AddDeferred("MutedBrush", serviceProvider => MainWindowBrushes.BuildMutedBrush(serviceProvider!));
+        Resources.AddDeferred("LineBrush", serviceProvider => MainWindowBrushes.BuildLineBrush(serviceProvider!));
+        Resources.AddDeferred("PanelBrush", serviceProvider => MainWindowBrushes.BuildPanelBrush(serviceProvider!));
+        Resources.AddDeferred("GoodBrush", serviceProvider => MainWindowBrushes.BuildGoodBrush(serviceProvider!));
+        Resources.AddDeferred("WarnBrush", serviceProvider => MainWindowBrushes.BuildWarnBrush(serviceProvider!));
+        Resources.AddDeferred("BadBrush", serviceProvider => MainWindowBrushes.BuildBadBrush(serviceProvider!));
 
         var header = new Border
         {
