@@ -383,7 +383,7 @@ namespace DrataZa.Native.Windows
         {
             var establish = WinSCard.SCardEstablishContext(WinSCard.ScopeUser, nint.Zero, nint.Zero, out var context);
 
-            if (establish != 0)
+            if (establish != WinSCard.Success)
             {
                 return new SmartCardStatus(false, false, "Servizio smart card non disponibile o non avviato.");
             }
@@ -392,7 +392,7 @@ namespace DrataZa.Native.Windows
             {
                 var readersLength = 0;
                 var listResult = WinSCard.SCardListReaders(context, null, null, ref readersLength);
-                if (listResult != 0)
+                if (listResult != WinSCard.Success)
                 {
                     return new SmartCardStatus(false, false, "Nessun lettore smart card rilevato.");
                 }
@@ -404,7 +404,7 @@ namespace DrataZa.Native.Windows
 
                 var readersBuffer = new char[readersLength];
                 listResult = WinSCard.SCardListReaders(context, null, readersBuffer, ref readersLength);
-                if (listResult != 0)
+                if (listResult != WinSCard.Success)
                 {
                     return new SmartCardStatus(false, false, "Impossibile leggere l'elenco dei lettori smart card.");
                 }
@@ -425,7 +425,7 @@ namespace DrataZa.Native.Windows
                 }).ToArray();
 
                 var statusResult = WinSCard.SCardGetStatusChange(context, 0, states, (uint)states.Length);
-                var cardPresent = statusResult == 0 && states.Any(state =>
+                var cardPresent = statusResult == WinSCard.Success && states.Any(state =>
                     (state.dwEventState & WinSCard.StatePresent) == WinSCard.StatePresent);
 
                 var detail = $"Lettori rilevati: {string.Join(", ", readers)}.";
@@ -496,7 +496,7 @@ namespace DrataZa.Native.Mac
         {
             var establish = MacPcsc.SCardEstablishContext(MacPcsc.ScopeUser, nint.Zero, nint.Zero, out var context);
 
-            if (establish != 0)
+            if (establish != MacPcsc.Success)
             {
                 return new SmartCardStatus(false, false, "Servizio PC/SC macOS non disponibile.");
             }
@@ -505,7 +505,7 @@ namespace DrataZa.Native.Mac
             {
                 var readersLength = 0;
                 var listResult = MacPcsc.SCardListReaders(context, null, null, ref readersLength);
-                if (listResult != 0)
+                if (listResult != MacPcsc.Success)
                 {
                     return new SmartCardStatus(false, false, "Nessun lettore smart card rilevato.");
                 }
@@ -517,7 +517,7 @@ namespace DrataZa.Native.Mac
 
                 var readersBuffer = new byte[readersLength];
                 listResult = MacPcsc.SCardListReaders(context, null, readersBuffer, ref readersLength);
-                if (listResult != 0)
+                if (listResult != MacPcsc.Success)
                 {
                     return new SmartCardStatus(false, false, "Impossibile leggere l'elenco dei lettori smart card.");
                 }
@@ -538,7 +538,7 @@ namespace DrataZa.Native.Mac
                 }).ToArray();
 
                 var statusResult = MacPcsc.SCardGetStatusChange(context, 0, states, (uint)states.Length);
-                var cardPresent = statusResult == 0 && states.Any(state =>
+                var cardPresent = statusResult == MacPcsc.Success && states.Any(state =>
                     (state.dwEventState & MacPcsc.StatePresent) == MacPcsc.StatePresent);
 
                 var detail = $"Lettori rilevati: {string.Join(", ", readers)}.";
