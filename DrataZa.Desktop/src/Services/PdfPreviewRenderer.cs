@@ -83,7 +83,7 @@ internal sealed class PdfPreviewRenderer
 
             try
             {
-                FPDFBitmapFillRect(bitmap, 0, 0, width, height, Convert.ToUInt32("FFFFFFFF", 16));
+                FPDFBitmapFillRect(bitmap, 0, 0, width, height, 0xFFFFFFFF);
                 FPDF_RenderPageBitmap(bitmap, page, 0, 0, width, height, 0, 1);
                 SaveBitmapAsPng(bitmap, width, height, imagePath);
             }

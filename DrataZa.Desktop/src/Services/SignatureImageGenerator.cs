@@ -4,7 +4,7 @@ namespace DrataZa.Desktop.Services;
 
 internal sealed class SignatureImageGenerator
 {
-    public string DefaultImagePath => Path.Combine(GetOutputDirectory(), $"firma-grafica-v2.png");
+    public string DefaultImagePath => Path.Combine(GetOutputDirectory(), "firma-grafica-v2.png");
 
     public string Generate(string signerName, DateTimeOffset signedAt)
     {
